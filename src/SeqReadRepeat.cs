@@ -220,15 +220,14 @@ namespace SeqReadRepeat {
          Sequence s = new Sequence();
          s.caption = nextCaption;
          var nextbases = sr.ReadLine();
-         // A blank line or the next '>' header ends the record. Lines are upper-cased so lowercase
-         // bases match the A/C/G/T/N cases.
-         while (nextbases != null && nextbases.Length > 0 &&
-                nextbases[0] != '>') {
+         // The next '>' header ends the record; blank lines add nothing. Lines are upper-cased so
+         // lowercase bases match the A/C/G/T/N cases.
+         while (nextbases != null && (nextbases.Length == 0 ||
+                nextbases[0] != '>')) {
             sb.Append(nextbases.ToUpper());
             nextbases = sr.ReadLine();
          }
-         // Holds the header that stopped the loop, or null at end of file. A blank line is kept
-         // here too and becomes the next caption.
+         // Holds the header that stopped the loop, or null at end of file.
          nextCaption = nextbases;
          s.bases = sb.ToString();
          return s;
@@ -236,8 +235,8 @@ namespace SeqReadRepeat {
 
       public List<Sequence> GetAllSequence() {
          List<Sequence> LS = new List<Sequence>();
-         // Stops at the first record with no bases, even if more records follow.
-         for (var s = GetSequence(); s != null && s.bases.Length > 0; s = GetSequence()) {
+         // Records with no bases are kept too; they add no reads.
+         for (var s = GetSequence(); s != null; s = GetSequence()) {
             LS.Add(s);
          }
          return LS;
@@ -269,9 +268,7 @@ namespace SeqReadRepeat {
          foreach(string f in listFiles) {
             FastaSeqReader sr = new FastaSeqReader(f);
             var seq = sr.GetSequence();
-            // Stops at end of file or at the first record without bases, the same as
-            // GetAllSequence.
-            while(seq != null &&  seq.bases.Length > 0) {
+            while(seq != null) {
                SliceReadsPerSequence(dictRead, seq.bases, nLen, nCode, nClusterBases);
                seq = sr.GetSequence();
             }

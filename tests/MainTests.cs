@@ -56,6 +56,17 @@ namespace SeqReadRepeat.Tests {
       }
 
       [Fact]
+      public void RecordsAfterBlankLineOrEmptyRecordAreCounted() {
+         File.WriteAllText("b.fa", ">s3\nGGGGGGGGGGGG\n\n>s4\nACGTACGTACGT\n>empty\n>s5\nTTTT\n");
+         Assert.Contains("(Repeats=36 AllReads=38)", Run("b.fa", "4"));
+         Assert.Contains("(Repeats=36 AllReads=38)", Run("b.fa", "4", "1"));
+         // The memory estimate reads the records through GetAllSequence.
+         var fsr = new FastaSeqReader("b.fa");
+         Assert.Equal("GGGGGGGGGGGGACGTACGTACGTTTTT", string.Concat(fsr.GetAllSequence().ConvertAll(s => s.bases)));
+         fsr.Close();
+      }
+
+      [Fact]
       public void PackedReadUnpacksToTheSameRead() {
          Assert.Equal("ACGTTGCAAC", SeqUtility.DecompactCodedString(SeqUtility.CompactCodedString("ACGTTGCAAC"), 10));
       }
