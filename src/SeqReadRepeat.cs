@@ -35,6 +35,7 @@ namespace SeqReadRepeat {
             foreach (string fn in filenames) {
                FastaSeqReader fsr = new FastaSeqReader(fn);
                List<Sequence> seqs = fsr.GetAllSequence();
+               fsr.Close();
                foreach (Sequence s in seqs) {
                   listSeqsForBaseDetect.Add(s.bases);
                }
