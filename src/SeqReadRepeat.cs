@@ -357,7 +357,6 @@ namespace SeqReadRepeat {
             Dictionary<string, int> dictReads = SliceReads(nLen, i, nClusterBases);
 
             foreach (KeyValuePair<string, int> pair in dictReads) {
-               string key = pair.Key;
                int nSameNum = pair.Value;
                // Histogram of how often each distinct read occurs, up to 1000 copies. Higher
                // counts are listed one by one.
